@@ -3,10 +3,18 @@ namespace Vigil;
 
 using Core;
 
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
 public static class Program
 {
+	public static void Main(string[] args)
+	{
+		WriteGate();
+		Host.CreateDefaultBuilder(args).UseWindowsService(o => o.ServiceName = "Vigil")
+			.ConfigureServices(s => s.AddHostedService<CheckerWorker>()).Build().Run();
+	}
+
 	public static string Arg(string[] args, string name)
 	{
 		var i = Array.IndexOf(args, name);

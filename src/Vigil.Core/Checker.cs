@@ -297,7 +297,7 @@ public static class Checker
         var res = await new LookupClient(opts).QueryAsync(m.Target.Trim(), type, QueryClass.IN, ct);
         r.Dns = total.Elapsed.TotalMilliseconds;
         if (res.HasError)
-        { r.Status = 2; r.Reason = res.Header.ResponseCode == DnsHeaderResponseCode.NameError ? "The name does not exist (NXDOMAIN)" : "Name server error: " + res.ErrorMessage; return; }
+        { r.Status = 2; r.Reason = res.Header.ResponseCode == DnsHeaderResponseCode.NotExistentDomain ? "The name does not exist (NXDOMAIN)" : "Name server error: " + res.ErrorMessage; return; }
         var values = res.Answers.Select(rec => rec switch
         {
             ARecord a => a.Address.ToString(), AaaaRecord a => a.Address.ToString(),
