@@ -9,7 +9,7 @@ public sealed class MonthReport
     public long From, To;                        // the window: the month, cut off at "now"
     public List<Row> Rows = new();
     public Uptime Total = new();                 // every check, maintenance included
-    public List<(Incident I, string Name)> Incidents = new();
+    public List<(Incident Inc, string Name)> Incidents = new();
     public int IncidentCount;
     public long Downtime;
     public long NotWatched;
@@ -49,7 +49,7 @@ public sealed class MonthReport
         }
         if (to > from)
             r.NotWatched = db.Gaps(from, to - 1).Sum(g => Math.Max(0, Math.Min(g.End ?? now, to) - Math.Max(g.Start, from)));
-        r.Incidents = r.Incidents.OrderBy(x => x.I.Start).ToList();
+        r.Incidents = r.Incidents.OrderBy(x => x.Inc.Start).ToList();
         return r;
     }
 
