@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
+using Core;
 using Ui;
 
 using Brush = System.Windows.Media.Brush;

@@ -79,7 +79,7 @@ public static class Net
     /// <summary>
     /// <c>host</c>, <c>host:port</c>, <c>[v6]</c> or <c>[v6]:port</c>. Default the port if none given.
     /// </summary>
-    public static (string host, int port) HostPort(string text, int fallback)
+    public static (string host, int port) HostPort(string text, int fallback = 0)
     {
         text = text.Trim();
         // ":" inside brackets is part of an IPv6 address, outside it's a port

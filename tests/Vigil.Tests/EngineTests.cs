@@ -34,6 +34,19 @@ public class EngineTests
     }
 
     [Fact]
+    public async Task A_monitor_saved_with_headers_and_a_body_is_checked_with_them()
+    {
+        using var s = new Scratch();
+        using var web = new Web();
+        var id = s.Db.SaveMonitor(new Mon { Name = "Api", Target = web.Url + "api", Method = "PUT", Body = "{\"on\":true}", Headers = [new() { Name = "Authorization", Value = "Bearer t0k" }] });
+        Assert.Empty(s.Db.Monitor(id)!.Headers);                                                  // only the editable copy carries them
+        using var engine = new Running(s.Db);
+        await Scratch.Until(() => !web.Seen.IsEmpty, 10, "the check");
+        var sent = web.Seen.Single();
+        Assert.Equal(("PUT", "{\"on\":true}", "Bearer t0k"), (sent.Method, sent.Body, sent.Headers["Authorization"]));
+    }
+
+    [Fact]
     public async Task Incidents_open_after_retries_close_on_recovery_and_skip_maintenance()
     {
         using var s = new Scratch();
