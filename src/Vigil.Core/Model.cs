@@ -117,7 +117,7 @@ public sealed class Uptime
     {
         Counted += o.Counted; Down += o.Down; Slow += o.Slow; MaintDown += o.MaintDown;
         MsSum += o.MsSum; MsCount += o.MsCount;
-        if (!double.IsNaN(o.MsMax) && !(o.MsMax <= MsMax)) MsMax = o.MsMax;
+        if (double.IsNaN(MsMax) || o.MsMax > MsMax) MsMax = o.MsMax;
     }
 }
 
