@@ -322,8 +322,8 @@ public sealed class Db : IDisposable
     public void CloseStaleGaps(long end) => Exec("UPDATE gaps SET end = max(start, $0) WHERE end IS NULL", end);
 
     public List<Gap> Gaps(long from, long to) =>
-        Query("SELECT id, start, end, reason FROM gaps WHERE start <= $1 AND (end IS NULL OR end >= $0) ORDER BY start",
-            r => new Gap { Id = r.GetInt64(0), Start = r.GetInt64(1), End = N(r, 2), Reason = r.GetString(3) }, from, to);
+        Query("SELECT start, end, reason FROM gaps WHERE start <= $1 AND (end IS NULL OR end >= $0) ORDER BY start",
+            r => new Gap { Start = r.GetInt64(0), End = N(r, 1), Reason = r.GetString(2) }, from, to);
 
     // ---- maintenance windows -----------------------------------------------------------------
 

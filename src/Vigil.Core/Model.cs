@@ -140,7 +140,7 @@ public sealed class Incident
 /// Time Vigil was not watching: never downtime.
 public sealed class Gap
 {
-    public long Id, Start;
+    public long Start;
     public long? End;
     public string Reason = "";
 

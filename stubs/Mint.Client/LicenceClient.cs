@@ -36,7 +36,7 @@ public sealed class UpdateVerificationException(string message) : Exception(mess
 
 public sealed class LicenceClient(string folder)
 {
-    public static readonly TimeSpan TrialLength = TimeSpan.FromDays(14);
+    static readonly TimeSpan TrialLength = TimeSpan.FromDays(14);
 
     /// <summary>What this PC holds: the trial, started on first use.</summary>
     public LicenceStatus Load()
