@@ -229,7 +229,7 @@ public sealed class Db : IDisposable
         var u = Query(RawFigures + " WHERE monitor_id = $0 AND ts >= $1 AND ts <= $2", ReadUptime, monitorId, Math.Max(from, purged), to)[0];
         if (from < purged)
             u.Add(Query("SELECT sum(counted), sum(down), sum(slow), sum(maint_down), sum(ms_sum), sum(ms_count), max(ms_max) FROM hourly WHERE monitor_id = $0 AND hour >= $1 AND hour <= $2 AND hour < $3",
-                ReadUptime, monitorId, from / 3600 * 3600, to, purged)[0]);
+                ReadUptime, monitorId, from, to, purged)[0]);
         return u;
     }
 

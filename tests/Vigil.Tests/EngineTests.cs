@@ -206,18 +206,33 @@ public class EngineTests
         foreach (var (ts, status, ms) in new[] { (old, 0, 100.0), (old + 60, 0, 300.0), (old + 120, 2, double.NaN), (old + 180, 1, 900.0), (now - 100, 0, 50.0) })
             s.Db.InsertCheck(7, new CheckResult { Ts = ts, Status = status, Ms = ms }, false);
         s.Db.InsertCheck(7, new CheckResult { Ts = old + 240, Status = 2 }, true);
-        var before = s.Db.Uptime(7, old - 10, now);
+        var before = s.Db.Uptime(7, old - 600, now);
 
         s.Db.Rollup(now);
         s.Db.Purge(now);
 
         Assert.Equal(1, s.Db.CountChecks(7, 0, now, false));
-        var after = s.Db.Uptime(7, old - 10, now);
+        var after = s.Db.Uptime(7, old - 600, now);
         Assert.Equal((5L, 1L, 1L, 1L, 1350.0 / 4, 900.0), (after.Counted, after.Down, after.Slow, after.MaintDown, after.AvgMs, after.MsMax));
         Assert.Equal((before.Counted, before.Pct, before.AvgMs), (after.Counted, after.Pct, after.AvgMs));
         var day = s.Db.Days(7, Fmt.Local(old).Date, Fmt.Local(old).Date).Single();
         Assert.Equal(75, day.U.Pct);
         var hour = s.Db.Series(7, old - 3600, old + 3600, true).First();
         Assert.Equal((433.3, 900.0, 2), (Math.Round(hour.Ms, 1), hour.Max, hour.Down));
+    }
+
+    [Fact]
+    public void Two_windows_that_meet_inside_a_purged_hour_count_its_checks_once()
+    {
+        using var s = new Scratch();
+        var now = Fmt.Now;
+        var hour = (now - 40 * 86400L) / 3600 * 3600;
+        s.Db.InsertCheck(7, new CheckResult { Ts = hour + 600, Status = 2 }, false);
+        s.Db.InsertCheck(7, new CheckResult { Ts = hour + 2400, Status = 0, Ms = 80 }, false);
+        s.Db.Rollup(now);
+        s.Db.Purge(now);
+
+        var (before, after) = (s.Db.Uptime(7, hour - 1800, hour + 1799), s.Db.Uptime(7, hour + 1800, hour + 5399));   // two days at a half-hour offset
+        Assert.Equal((2L, 1L), (before.Counted + after.Counted, before.Down + after.Down));
     }
 }
