@@ -10,7 +10,25 @@ public static class Licensing
     public const string StoreUrl = "https://uptime-apps.example/p/vigil";
     public const string ManageUrl = "https://uptime-apps.example/account";
 
-    public static LicenceStatus Status { get; private set; } = new(LicenceState.Unlicensed, "The licence has not been read yet.");
+    static LicenceStatus _status = new(LicenceState.Unlicensed, "The licence has not been read yet.");
+    static SynchronizationContext? _owner;
+
+    /// A trial reads as ended once its end has passed, and Changed says so on the thread that last
+    /// loaded or set the licence (the dashboard's), without waiting for the next Reload.
+    public static LicenceStatus Status
+    {
+        get
+        {
+            if (_status is { State: LicenceState.Trial, TrialEnds: { } ends } && ends <= DateTimeOffset.UtcNow)
+            {
+                _status = new(LicenceState.TrialExpired, "The 14-day trial has ended.", ends);
+                if (_owner != null) _owner.Post(_ => Changed?.Invoke(), null);
+                else Changed?.Invoke();
+            }
+            return _status;
+        }
+        private set { _status = value; _owner = SynchronizationContext.Current; }
+    }
     public static bool Full => Status.CanRun;
     public static UpdateInfo? PendingUpdate { get; set; }
     public static event Action? Changed;

@@ -22,6 +22,8 @@ public sealed class MainWindow : Window
     readonly ScrollViewer _scroll;
     readonly Grid _shell = new();
     readonly LockScreen _lock = new();
+    readonly TextBlock _alarmText = Kit.T("", 13.5, bold: true, wrap: true);
+    readonly Border _alarm;
     PageBase _page = null!;
     string _home = "Overview";
     LiveData? _last;
@@ -52,7 +54,10 @@ public sealed class MainWindow : Window
             side.Children.Add(item);
         }
 
-        _scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(28, 22, 28, 28), Content = Kit.Stack(16, _title, _host) };
+        _alarm = Kit.Card(Kit.Bar(Kit.Dot(Kit.Bad), _alarmText, Kit.Btn("Acknowledge alarm", App.Acknowledge)), 14);
+        _alarm.BorderBrush = Kit.Bad;
+        _alarm.SetHidden(true);
+        _scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(28, 22, 28, 28), Content = Kit.Stack(16, _title, _alarm, _host) };
         _shell.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
         _shell.ColumnDefinitions.Add(new ColumnDefinition());
         _shell.Children.Add(new Border { Background = Kit.Panel, BorderBrush = Kit.Line, BorderThickness = new Thickness(0, 0, 1, 0), Child = side });
@@ -118,10 +123,12 @@ public sealed class MainWindow : Window
         Show(_editor);
     }
 
-    /// A fresh reading, for the page on show.
+    /// A fresh reading, for the page on show, and the alarm's strip while it sounds.
     public void OnData(LiveData d)
     {
         _last = d;
+        _alarm.SetHidden(d.Sounding.Count == 0);
+        _alarmText.Text = "Alarm sounding for " + string.Join(", ", d.Sounding.Select(a => d.Monitors.FirstOrDefault(m => m.Id == a.MonitorId)?.Name ?? a.Title).Distinct());
         if (Content != _shell) return;
         _page.Update(d);
         _title.Text = _page.Title;

@@ -198,6 +198,32 @@ public class EngineTests
     }
 
     [Fact]
+    public async Task A_trial_reads_as_ended_once_its_end_passes_without_a_reload()
+    {
+        using var s = new Scratch();
+        var trial = Path.Combine(Paths.LicenceDir, "trial");
+        Directory.CreateDirectory(Paths.LicenceDir);
+        File.WriteAllText(trial, (Fmt.Now - 14 * 86400 + 3).ToString());   // three seconds left
+        var changed = 0;
+        Action count = () => Interlocked.Increment(ref changed);
+        Licensing.Changed += count;
+        try
+        {
+            Licensing.Set(new Mint.Client.LicenceClient(Paths.LicenceDir).Load());
+            Assert.Equal((Mint.Client.LicenceState.Trial, true), (Licensing.Status.State, Licensing.Full));
+            await Scratch.Until(() => !Licensing.Full, 10, "the trial's end");
+            Assert.Equal(Mint.Client.LicenceState.TrialExpired, Licensing.Status.State);
+            await Scratch.Until(() => changed == 2, 5, "Changed to be raised for the end");
+        }
+        finally
+        {
+            Licensing.Changed -= count;
+            File.Delete(trial);
+            Licensing.Reload();
+        }
+    }
+
+    [Fact]
     public void Rollup_and_purge_keep_the_figures_of_old_checks()
     {
         using var s = new Scratch();
