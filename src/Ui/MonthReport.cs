@@ -94,7 +94,7 @@ public sealed class MonthReport
         if (Rows.Count > 1)
         {
             Heading("By monitor");
-            double[] cols = { 150, 150, 52, 50, 62, 50, 50 };
+            double[] cols = { 110, 129, 52, 50, 62, 50, 50 };
             Cells(cols, new[] { "Monitor", "Checks", "Uptime", "Incidents", "Downtime", "Average", "Slowest" }, bold: true);
             foreach (var row in Rows)
                 Cells(cols, new[]
