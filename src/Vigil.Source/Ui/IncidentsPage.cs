@@ -98,8 +98,8 @@ public sealed class IncidentsPage : PageBase
         note.Text = inc.Note;
         note.TextChanged += (_, _) => _editing = true;
         var saved = Kit.T("", 12.5, Kit.Good);
-        var save = Kit.Btn("Save note", () => { App.Data.SetIncidentNote(id, note.Text.Trim()); _editing = false;
-            Kit.Say(saved, "Saved."); Load(); });
+        var save = Kit.Btn("Save note", () => { App.Data.SetIncidentNote(id, note.Text.Trim()); Load();
+            _editing = false; Kit.Say(saved, "Saved."); });
 
         var facts = Kit.Facts(
             new[] { "Monitor", mon == null ? "(deleted)" : $"{mon.Name}  ·  {Kind.Name(mon.Kind)}  ·  {Notifier.SafeTarget(mon)}" },
