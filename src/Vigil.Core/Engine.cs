@@ -26,7 +26,7 @@ public sealed class Engine(string mode)
     public const int RetryDelayMs = 4000;
     public const int Retries = 2;
     const int MaxRunning = 8, TickMs = 500, AwayAfter = 120;
-    const int Down = Status.Down, Unknown = Status.Maint;
+    const int Down = Status.Down, Unknown = Status.Unknown;
 
     Db _db = null!;
     readonly string _mode = mode;

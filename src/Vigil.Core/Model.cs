@@ -5,7 +5,7 @@ namespace Vigil.Core;
 /// The status of a check and of a monitor: the one set of numbers every part reads.
 public static class Status
 {
-    public const int Up = 0, Slow = 1, Down = 2, Maint = 3;   // 3: not checked
+    public const int Up = 0, Slow = 1, Down = 2, Unknown = 3;   // 3: not checked
 
     public static string Name(int status) => status switch { Up => "Up", Slow => "Slow", Down => "Down", _ => "Not checked" };
 }
@@ -64,10 +64,10 @@ public sealed class Mon
 /// Where a monitor stands now, kept between runs.
 public sealed class MState
 {
-    public const int Up = Core.Status.Up, Unhealthy = Core.Status.Slow, Down = Core.Status.Down, Paused = Core.Status.Maint;
+    public const int Up = Core.Status.Up, Unhealthy = Core.Status.Slow, Down = Core.Status.Down, Unknown = Core.Status.Unknown;
 
     public long MonitorId { get; set; }
-    public int Status { get; set; } = Paused;
+    public int Status { get; set; } = Unknown;
     public long Since { get; set; }
     public long LastTs { get; set; }
     public double LastMs { get; set; } = double.NaN;

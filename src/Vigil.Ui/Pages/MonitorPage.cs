@@ -116,7 +116,7 @@ public sealed class MonitorPage : PageBase
         var state = d.States.GetValueOrDefault(_id);
         var (color, word) = Kit.Look(m, state, d);
         _dot.Fill = color;
-        var live = state is not null && state.Status != Core.Status.Maint && !m.Paused;
+        var live = state is not null && state.Status != Core.Status.Unknown && !m.Paused;
         _status.Text = word + (live ? " for " + Fmt.Span(d.Now - state!.Since) : "");
         _status.Foreground = color == Kit.Grey ? Kit.Fg : color;
         _what.Text = $"{Kind.Name(m.Kind)}  ·  {Notifier.SafeTarget(m)}  ·  checked every {Fmt.Every(m.IntervalSec)}"

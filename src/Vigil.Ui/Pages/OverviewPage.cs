@@ -276,7 +276,7 @@ internal sealed class MonitorRow : Grid
         _dot.Fill = color; _name.Text = m.Name;
         _target.Text = Kind.Name(m.Kind) + "  ·  " + Notifier.SafeTarget(m);
         _status.Text = status; _status.Foreground = color == Kit.Grey ? Kit.Dim : color;
-        bool live = s != null && s.Status != MState.Paused && !m.Paused;
+        bool live = s != null && s.Status != MState.Unknown && !m.Paused;
         _since.Text = !live ? "" : s!.Status == MState.Down ? $"for {Fmt.Span(d.Now - s.Since)}: {s.Reason}" : $"for {Fmt.Span(d.Now - s.Since)}";
         _ms.Text = live && s!.Status != MState.Down ? Fmt.Ms(s.LastMs) : "–";
         _ms.Foreground = live && s!.Status == MState.Unhealthy ? Kit.Watch : Kit.Fg;
