@@ -242,9 +242,9 @@ public partial class App:System.Windows.Application
 					{
 						ForTs=last,
 						At=now,
-						Up24=Data.Uptime(m.Id,now-86400,now).Pct,
-						Up7=Data.Uptime(m.Id,now-604800,now).Pct,
-						Up30=Data.Uptime(m.Id,now-2592000,now).Pct,
+						Up24=Data.Uptime(m.Id,now-Fmt.Day,now).Pct,
+						Up7=Data.Uptime(m.Id,now-7*Fmt.Day,now).Pct,
+						Up30=Data.Uptime(m.Id,now-30*Fmt.Day,now).Pct,
 						Days=Data.Days(m.Id,today.AddDays(-89),today)
 					};
 			}
@@ -301,7 +301,7 @@ public partial class App:System.Windows.Application
 			if(_tray!=null)
 			{
 				int total=d.Monitors.Count(m=>!m.Paused);
-				int down=d.Monitors.Count(m=>!m.Paused && d.States.GetValueOrDefault(m.Id)?.Status==2);
+				int down=d.Monitors.Count(m=>!m.Paused && d.States.GetValueOrDefault(m.Id)?.Status==Status.Down);
 				string text=!full?"Vigil  ·  stopped, a licence is needed"
 					:!d.Checking?"Vigil  ·  not checking"
 					:!d.Online?"Vigil  ·  this PC is offline"
@@ -311,7 +311,7 @@ public partial class App:System.Windows.Application
 				if(_tray.Text!=text)_tray.Text=text;
 				if(_ackItem!=null)_ackItem.Visible=full && d.Sounding.Count>0;
 			}
-			foreach(var alert in alerts.Where(a=>full && a.Toast && d.Now-a.Ts<3600).TakeLast(3))
+			foreach(var alert in alerts.Where(a=>full && a.Toast && d.Now-a.Ts<Fmt.Hour).TakeLast(3))
 			{
 				_balloonMonitor=alert.MonitorId;
 				_tray?.ShowBalloonTip(10000,alert.Title,alert.Message,alert.Kind=="up"?ToolTipIcon.Info:ToolTipIcon.Error);

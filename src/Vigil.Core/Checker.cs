@@ -34,16 +34,16 @@ public static class Checker
                 case "ping": await PingHost(m, r, total, cts.Token); break;
                 case "tcp": await Tcp(m, r, total, cts.Token); break;
                 case "dns": await DnsLookup(m, r, total, cts.Token); break;
-                default: r.Status = 2; r.Reason = "Unknown kind of monitor"; break;
+                default: r.Status = Status.Down; r.Reason = "Unknown kind of monitor"; break;
             }
         }
         catch (Exception e) when (!ct.IsCancellationRequested)
         {
-            r.Status = 2;
+            r.Status = Status.Down;
             r.Reason = Explain(e, m, r, cts.IsCancellationRequested);
         }
 
-        if (r.Status == 2)
+        if (r.Status == Status.Down)
         {
             // Something went wrong, and we don't know for how long it went on. Reporting the time
             // it took to fail, or to time out, as how long the site took to respond would be wrong.
@@ -56,7 +56,7 @@ public static class Checker
             if (double.IsNaN(r.Ms)) r.Ms = total.Elapsed.TotalMilliseconds;
             if (m.SlowMs > 0 && r.Ms > m.SlowMs)
             {
-                r.Status = 1;
+                r.Status = Status.Slow;
                 r.Reason = $"Slow: {Fmt.Ms(r.Ms)}, over the {m.SlowMs} ms threshold";
             }
         }
@@ -67,7 +67,7 @@ public static class Checker
     {
         if (!Uri.TryCreate(Net.Url(m.Target), UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https"))
         {
-            r.Status = 2; r.Reason = "Not a valid web address"; return;
+            r.Status = Status.Down; r.Reason = "Not a valid web address"; return;
         }
         var method = string.IsNullOrWhiteSpace(m.Method) ? "GET" : m.Method.Trim().ToUpperInvariant();
         var body = m.Body.Length > 0 && method is not ("GET" or "HEAD") ? m.Body : null;
@@ -122,16 +122,16 @@ public static class Checker
 
             if (m.FollowRedirects && r.Code is 301 or 302 or 303 or 307 or 308 && resp.Headers.Location is { } next)
             {
-                if (hop >= 5) { r.Status = 2; r.Reason = "Too many redirects"; break; }
+                if (hop >= 5) { r.Status = Status.Down; r.Reason = "Too many redirects"; break; }
                 uri = next.IsAbsoluteUri ? next : new Uri(uri, next);
-                if (uri.Scheme is not ("http" or "https")) { r.Status = 2; r.Reason = "Redirected to something that is not a web address"; break; }
+                if (uri.Scheme is not ("http" or "https")) { r.Status = Status.Down; r.Reason = "Redirected to something that is not a web address"; break; }
                 if (r.Code == 303 || (r.Code is 301 or 302 && method == "POST")) { method = "GET"; body = null; }
                 continue;
             }
 
             if (!InRange(m.Expect, r.Code))
             {
-                r.Status = 2;
+                r.Status = Status.Down;
                 r.Reason = "Status " + r.Code + (string.IsNullOrEmpty(resp.ReasonPhrase) ? "" : " " + resp.ReasonPhrase);
                 break;
             }
@@ -142,9 +142,9 @@ public static class Checker
                 r.Phase = "reading the page";
                 var text = await ReadText(resp, ct);
                 if (m.Contains.Length > 0 && !text.Contains(m.Contains, StringComparison.OrdinalIgnoreCase))
-                { r.Status = 2; r.Reason = "Text missing: \"" + Short(m.Contains) + "\""; break; }
+                { r.Status = Status.Down; r.Reason = "Text missing: \"" + Short(m.Contains) + "\""; break; }
                 if (m.NotContains.Length > 0 && text.Contains(m.NotContains, StringComparison.OrdinalIgnoreCase))
-                { r.Status = 2; r.Reason = "Unwanted text found: \"" + Short(m.NotContains) + "\""; break; }
+                { r.Status = Status.Down; r.Reason = "Unwanted text found: \"" + Short(m.NotContains) + "\""; break; }
             }
             r.Ms = total.Elapsed.TotalMilliseconds;
             break;
@@ -266,14 +266,14 @@ public static class Checker
             catch (System.Net.NetworkInformation.PingException) { }
         }
         r.Loss = (Echoes - answered) * 100.0 / Echoes;
-        if (answered == 0) { r.Status = 2; r.Reason = $"No reply to ping ({Echoes} of {Echoes} lost)"; return; }
+        if (answered == 0) { r.Status = Status.Down; r.Reason = $"No reply to ping ({Echoes} of {Echoes} lost)"; return; }
         r.Ms = sum / answered;
         if (answered < Echoes) r.Reason = $"{Echoes - answered} of {Echoes} pings lost";
     }
 
     static async Task Tcp(Mon m, CheckResult r, System.Diagnostics.Stopwatch total, CancellationToken ct)
     {
-        if (m.Port is < 1 or > 65535) { r.Status = 2; r.Reason = "Not a valid port number"; return; }
+        if (m.Port is < 1 or > 65535) { r.Status = Status.Down; r.Reason = "Not a valid port number"; return; }
         r.Phase = "looking up the name";
         var ip = await Net.Resolve(m.Target, ct);
         r.Dns = total.Elapsed.TotalMilliseconds;
@@ -297,17 +297,17 @@ public static class Checker
         var res = await new LookupClient(opts).QueryAsync(m.Target.Trim(), type, QueryClass.IN, ct);
         r.Dns = total.Elapsed.TotalMilliseconds;
         if (res.HasError)
-        { r.Status = 2; r.Reason = res.Header.ResponseCode == DnsHeaderResponseCode.NotExistentDomain ? "The name does not exist (NXDOMAIN)" : "Name server error: " + res.ErrorMessage; return; }
+        { r.Status = Status.Down; r.Reason = res.Header.ResponseCode == DnsHeaderResponseCode.NotExistentDomain ? "The name does not exist (NXDOMAIN)" : "Name server error: " + res.ErrorMessage; return; }
         var values = res.Answers.Select(rec => rec switch
         {
             ARecord a => a.Address.ToString(), AaaaRecord a => a.Address.ToString(),
             CNameRecord c => c.CanonicalName.Value.TrimEnd('.'), MxRecord mx => mx.Exchange.Value.TrimEnd('.'),
             NsRecord ns => ns.NSDName.Value.TrimEnd('.'), TxtRecord txt => string.Concat(txt.Text), _ => ""
         }).Where(v => v != "").ToList();
-        if (values.Count == 0) { r.Status = 2; r.Reason = "No " + m.RecordType.ToUpperInvariant() + " record"; return; }
+        if (values.Count == 0) { r.Status = Status.Down; r.Reason = "No " + m.RecordType.ToUpperInvariant() + " record"; return; }
         var want = m.ExpectValue.Trim().TrimEnd('.');
         if (want.Length > 0 && !values.Any(v => v.Equals(want, StringComparison.OrdinalIgnoreCase) || (type == QueryType.TXT && v.Contains(want, StringComparison.OrdinalIgnoreCase))))
-        { r.Status = 2; r.Reason = "Resolved to " + Short(string.Join(", ", values)) + ", expected " + Short(want); return; }
+        { r.Status = Status.Down; r.Reason = "Resolved to " + Short(string.Join(", ", values)) + ", expected " + Short(want); return; }
         r.Ms = total.Elapsed.TotalMilliseconds;
     }
 

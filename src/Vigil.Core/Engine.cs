@@ -77,8 +77,8 @@ public sealed class Engine(string mode)
         Reload(now);
         if (was > 0 && now - was > AwayAfter) Away(was, now);
         _started = _lastTick = _lastRequest = now;
-        _minute = now / 60;
-        _hour = now / 3600;
+        _minute = now / Fmt.Min;
+        _hour = now / Fmt.Hour;
         Log.Write($"Checker started ({_mode}), {_slots.Count} monitor{(_slots.Count == 1 ? "" : "s")}.");
     }
 
@@ -116,12 +116,12 @@ public sealed class Engine(string mode)
         if (_offline) ProbeBack(now);
         Launch(now);
 
-        if (now / 60 != _minute)
+        if (now / Fmt.Min != _minute)
         {
-            _minute = now / 60;
+            _minute = now / Fmt.Min;
             _db.Rollup(now);
             if (now > _clockHigh) _db.SetNumber("clock_high", _clockHigh = now);
-            if (now / 3600 != _hour) { _hour = now / 3600; _db.Purge(now); }
+            if (now / Fmt.Hour != _hour) { _hour = now / Fmt.Hour; _db.Purge(now); }
         }
         return true;
     }
@@ -383,13 +383,13 @@ public sealed class Engine(string mode)
                 st.IncidentMaint = maint;
                 // A reminder that nobody acted on restarts from the time the downtime BEGAN, not
                 // from the failure that happened to come next.
-                s.RemindAt = now + m.ReminderMin * 60L;
+                s.RemindAt = now + m.ReminderMin * Fmt.Min;
                 if (!maint) Raise("down", s, r.Reason, r.Ts, 0, now);
                 Log.Write($"Incident opened: {m.Name}: {r.Reason}" + (maint ? " (inside a maintenance window: not alerted, not counted)" : ""));
             }
             else if (!maint && m.ReminderMin > 0 && now >= s.RemindAt)
             {
-                s.RemindAt = now + m.ReminderMin * 60L;
+                s.RemindAt = now + m.ReminderMin * Fmt.Min;
                 Raise("reminder", s, r.Reason, _db.Incident(st.IncidentId)?.Start ?? st.Since, 0, now);
             }
         }

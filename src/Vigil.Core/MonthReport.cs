@@ -63,8 +63,8 @@ public sealed class MonthReport
 
         // Header: brand mark, title, and the period with how far it is run.
         pdf.Box(Left, y - 4, 4, 34, .36, .26, .84);
-        pdf.Text(Left + 14, y + 12, 2, 17, "Uptime report: " + Title);
-        pdf.Text(Left + 14, y + 27, 1, 9, $"{Month:MMMM yyyy}{(To < Fmt.Unix(Month.AddMonths(1)) ? $", up to {Fmt.Local(To):d MMM HH:mm}" : "")}  |  {Rows.Count} monitor{(Rows.Count == 1 ? "" : "s")}", .35);
+        pdf.Text(Left + 14, y + 12, Pdf.Bold, 17, "Uptime report: " + Title);
+        pdf.Text(Left + 14, y + 27, Pdf.Regular, 9, $"{Month:MMMM yyyy}{(To < Fmt.Unix(Month.AddMonths(1)) ? $", up to {Fmt.Local(To):d MMM HH:mm}" : "")}  |  {Rows.Count} monitor{(Rows.Count == 1 ? "" : "s")}", .35);
         y += 52;
 
         // The five numbers, boxed across the page.
@@ -81,8 +81,8 @@ public sealed class MonthReport
         {
             var x = Left + i * (w + 8);
             pdf.Box(x, y, w, 46, .955, .95, .985);
-            pdf.Text(x + 9, y + 15, 1, 7.8, nums[i].Item1.ToUpperInvariant(), .4);
-            pdf.Text(x + 9, y + 35, 2, 13.5, nums[i].Item2);
+            pdf.Text(x + 9, y + 15, Pdf.Regular, 7.8, nums[i].Item1.ToUpperInvariant(), .4);
+            pdf.Text(x + 9, y + 35, Pdf.Bold, 13.5, nums[i].Item2);
         }
         y += 60;
 
@@ -143,7 +143,7 @@ public sealed class MonthReport
         void Footer()
         {
             pdf.Line(Left, 796, Right, 796, .75, .5);
-            pdf.Text(Left, 808, 1, 7.5, $"Vigil {version}  |  {Environment.MachineName}  |  made {DateTime.Now:d MMM yyyy, HH:mm}  |  page {pdf.Pages}", .45);
+            pdf.Text(Left, 808, Pdf.Regular, 7.5, $"Vigil {version}  |  {Environment.MachineName}  |  made {DateTime.Now:d MMM yyyy, HH:mm}  |  page {pdf.Pages}", .45);
         }
 
         void EnsureSpace(double h)
@@ -158,7 +158,7 @@ public sealed class MonthReport
         {
             EnsureSpace(40);
             y += 10;
-            pdf.Text(Left, y + 9, 2, 10.5, text.ToUpperInvariant());
+            pdf.Text(Left, y + 9, Pdf.Bold, 10.5, text.ToUpperInvariant());
             pdf.Line(Left, y + 14, Right, y + 14, .75, .5);
             y += 24;
         }
@@ -167,7 +167,7 @@ public sealed class MonthReport
         void Cells(double[] widths, string[] cells, bool bold = false, double gray = 0)
         {
             var lines = widths.Select((wd, i) =>
-                Pdf.Wrap(i < cells.Length ? cells[i] : "", bold ? 2 : 1, 8.6, wd - 8).Take(3).ToList()).ToList();
+                Pdf.Wrap(i < cells.Length ? cells[i] : "", bold ? Pdf.Bold : Pdf.Regular, 8.6, wd - 8).Take(3).ToList()).ToList();
             double rowH = Math.Max(1, lines.Max(l => l.Count)) * 8.6 * 1.3 + 4;
             EnsureSpace(rowH);
             double x = Left;
@@ -176,7 +176,7 @@ public sealed class MonthReport
                 double ty = y + 7.31;   // caps from the top of the cell, not the baseline
                 foreach (var line in lines[i])
                 {
-                    pdf.Text(x, ty, bold ? 2 : 1, 8.6, line, gray);
+                    pdf.Text(x, ty, bold ? Pdf.Bold : Pdf.Regular, 8.6, line, gray);
                     ty += 8.6 * 1.3;
                 }
                 x += widths[i];
@@ -186,10 +186,10 @@ public sealed class MonthReport
 
         void Para(string text, double size = 9, double gray = .3)
         {
-            foreach (var line in Pdf.Wrap(text, 1, size, Wide))
+            foreach (var line in Pdf.Wrap(text, Pdf.Regular, size, Wide))
             {
                 EnsureSpace(size * 1.35);
-                pdf.Text(Left, y + size * .85, 1, size, line, gray);
+                pdf.Text(Left, y + size * .85, Pdf.Regular, size, line, gray);
                 y += size * 1.35;
             }
             y += 3;

@@ -50,7 +50,7 @@ public sealed class IncidentsPage : PageBase
     {
         var inc = App.Data.Incident(id);
         if (inc == null) return;
-        if (_days != 0 && inc.Start < Fmt.Now - _days * 86400L) { _days = 0; Kit.SetPill(_periods, 0); }
+        if (_days != 0 && inc.Start < Fmt.Now - _days * Fmt.Day) { _days = 0; Kit.SetPill(_periods, 0); }
         _names = App.Data.Monitors(false).ToDictionary(m => m.Id);
         Load();
         Open(id);
@@ -59,7 +59,7 @@ public sealed class IncidentsPage : PageBase
     void Load()
     {
         long now = Fmt.Now;
-        _list = App.Data.Incidents(0, _days == 0 ? 0 : now - _days * 86400L, now);
+        _list = App.Data.Incidents(0, _days == 0 ? 0 : now - _days * Fmt.Day, now);
 
         long down = _list.Where(i => !i.Maint).Sum(i => i.Duration(now));
         int counted = _list.Count(i => !i.Maint);

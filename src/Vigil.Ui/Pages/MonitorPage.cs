@@ -157,7 +157,7 @@ public sealed class MonitorPage : PageBase
         var m = _m;
         if (m is null) return;
         var now = Fmt.Now;
-        var start = now - _period * 86400L;
+        var start = now - _period * Fmt.Day;
 
         var hourly = _period > 2;
         _chartCaption.Text = hourly ? "RESPONSE TIME, HOURLY AVERAGE" : "RESPONSE TIME, EVERY CHECK";
@@ -166,14 +166,14 @@ public sealed class MonitorPage : PageBase
         if (m.Kind == "http")
         {
             // Phases only exist for an HTTP(S) check.
-            var ok = App.Data.Checks(_id, now - 86400, now, false, 100000).Where(c => c.Status != Core.Status.Down).ToList();
+            var ok = App.Data.Checks(_id, now - Fmt.Day, now, false, 100000).Where(c => c.Status != Core.Status.Down).ToList();
             double Avg(Func<CheckRow, double> f) => ok.Where(c => !double.IsNaN(f(c))).Select(f).DefaultIfEmpty(double.NaN).Average();
             _phases.Set(Avg(c => c.Dns), Avg(c => c.Conn), Avg(c => c.Tls), Avg(c => c.Ttfb));
         }
 
-        var total = App.Data.CountChecks(_id, now - 86400, now, _problems);
+        var total = App.Data.CountChecks(_id, now - Fmt.Day, now, _problems);
         _page = (int)Math.Clamp(_page, 0, Math.Max(0, (total - 1) / PageSize));
-        var rows = App.Data.Checks(_id, now - 86400, now, _problems, PageSize, _page * PageSize);
+        var rows = App.Data.Checks(_id, now - Fmt.Day, now, _problems, PageSize, _page * PageSize);
         _pager.Text = total == 0 ? "" : $"{_page * PageSize + 1:N0} to {Math.Min(total, (_page + 1) * PageSize):N0} of {total:N0}";
         _checks.SetRows(rows.Select(c => new[]
         {

@@ -51,7 +51,7 @@ public sealed class SettingsPage : PageBase
                 Kit.Line2(Kit.Field("First host (address:port)", _probe1), Kit.Field("Second host (address:port)", _probe2)),
                 Kit.Line2(save, _probeNote))),
             Kit.Titled("Monitor list and history", Kit.Stack(12,
-                Kit.T($"Every check is kept for {30} days and then folded into hourly figures, which are kept for good along with every incident. Exports never contain passwords, webhook addresses, credential headers or request bodies.", 12.5, Kit.Dim, wrap: true),
+                Kit.T($"Every check is kept for {Db.KeepDays} days and then folded into hourly figures, which are kept for good along with every incident. Exports never contain passwords, webhook addresses, credential headers or request bodies.", 12.5, Kit.Dim, wrap: true),
                 Kit.Line2(export, import, checksCsv, incCsv),
                 _fileNote)),
             Kit.Titled("About this installation", _about));
@@ -128,7 +128,7 @@ public sealed class SettingsPage : PageBase
             new[] { "Checker", checker },
             new[] { "This PC's connection", !d.Checking ? "–" : d.Online ? "Working, as far as the last check that needed to ask" : "Down since " + Fmt.When(d.Snap!.OfflineSince) },
             new[] { "Monitors", $"{d.Monitors.Count}, of which {d.Monitors.Count(m => m.Paused)} paused" },
-            new[] { "Checks stored", $"{App.Data.TotalChecks():N0} from the last {30} days" },
+            new[] { "Checks stored", $"{App.Data.TotalChecks():N0} from the last {Db.KeepDays} days" },
             new[] { "History file", Paths.DbFile + "  (" + Fmt.Size(Db.FileSize()) + ")" },
             new[] { "Network use", $"Only the checks and alerts you set up, the two own-connection hosts above, and the Mintmark store for the licence and updates." },
         },
