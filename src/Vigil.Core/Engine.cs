@@ -179,20 +179,19 @@ public sealed class Engine(string mode)
         {
             seen.Add(m.Id);
             var sig = JsonSerializer.Serialize(m) + JsonSerializer.Serialize(m.Headers) + m.Body;
-            var now0 = now;
             if (!_slots.TryGetValue(m.Id, out var s))
             {
                 var had = states.TryGetValue(m.Id, out var ms);
-                _slots[m.Id] = s = new Slot { S = ms ?? new MState { MonitorId = m.Id, Since = now0 }, Due = had ? now0 + 1 + _slots.Count % 30 : now0 };
+                _slots[m.Id] = s = new Slot { S = ms ?? new MState { MonitorId = m.Id, Since = now }, Due = had ? now + 1 + _slots.Count % 30 : now };
             }
             else if (s.Sig != sig)
             {
                 s.Gen++;
                 // A changed address or port is a new target, so it is checked at once.
                 var moved = s.M.Kind != m.Kind || s.M.Target != m.Target || s.M.Port != m.Port;
-                if (m.Paused && !s.M.Paused) StopWatching(now0, x => ReferenceEquals(x, s));
-                if (moved || (s.M.Paused && !m.Paused)) s.Due = now0;
-                else if (s.M.IntervalSec != m.IntervalSec) s.Due = Math.Min(s.Due, NextDue(m, now0));
+                if (m.Paused && !s.M.Paused) StopWatching(now, x => ReferenceEquals(x, s));
+                if (moved || (s.M.Paused && !m.Paused)) s.Due = now;
+                else if (s.M.IntervalSec != m.IntervalSec) s.Due = Math.Min(s.Due, NextDue(m, now));
             }
             s.M = m;
             s.Sig = sig;

@@ -62,8 +62,8 @@ namespace Vigil.Core
                     m.To.Add(to);
                 m.Subject = "[Vigil] " + e.Title;
                 m.Body = e.Body;
-                m.BodyEncoding = System.Text.Encoding.UTF8;
-                m.SubjectEncoding = System.Text.Encoding.UTF8;
+                m.BodyEncoding = Encoding.UTF8;
+                m.SubjectEncoding = Encoding.UTF8;
                 // The send is cancelled after 25 seconds, so a slow server cannot hold the task for long.
                 using var client = new SmtpClient(s.SmtpHost.Trim(), s.SmtpPort)
                 {
@@ -148,20 +148,16 @@ namespace Vigil.Core
         {
             // Fire and forget: a slow mail server or a dead destination address must not hold up the task that is checking every monitor. Where it failed is logged, never raised.
             if (e.M.Email)
-                Task.Run(async () => { var kind = e.Kind; var name = e.M.Name; var err = await Email(db, e); Log.Write("Email alert (" + kind + ", " + name + "): " + (err ?? "sent")); });
+                Task.Run(async () => { var err = await Email(db, e); Log.Write("Email alert (" + e.Kind + ", " + e.M.Name + "): " + (err ?? "sent")); });
 
             if (e.M.Webhook)
                 // Every enabled hook in the settings gets the alert.
                 foreach (var h in db.LoadSettings().Hooks.Where(x => x.Enabled))
                 {
-                    var hook = h;
                     Task.Run(async () =>
                     {
-                        var kind = e.Kind;
-                        var name = e.M.Name;
-                        var hookName = hook.Name;
-                        var err = await Webhook(db, hook, e);
-                        Log.Write("Webhook alert (" + kind + ", " + name + ") to \"" + hookName + "\": " + (err ?? "sent"));
+                        var err = await Webhook(db, h, e);
+                        Log.Write("Webhook alert (" + e.Kind + ", " + e.M.Name + ") to \"" + h.Name + "\": " + (err ?? "sent"));
                     });
                 }
         }

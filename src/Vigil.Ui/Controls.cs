@@ -133,10 +133,8 @@ public sealed class Table : Grid
             }
             for (var c = 0; c < _cols.Length && c < rows[r].Length; c++)
             {
-                var text = rows[r][c];
-                var size = 12.5;
                 var tone = color?.Invoke(r, c) ?? (c == 0 ? Kit.Fg : Kit.Dim);
-                var cell = Kit.T(text, size, tone, false, wrap);
+                var cell = Kit.T(rows[r][c], 12.5, tone, false, wrap);
                 cell.IsHitTestVisible = click == null;
                 Add(cell, r + 1, c, 7, 0);
             }
