@@ -102,9 +102,6 @@ public sealed class LockScreen : Grid
 		}
 	}
 
-	private async void Enter(object a, RoutedEventArgs b) => await Activate();
-	private async void Enter(object a, KeyEventArgs e) { if (e.Key == Key.Enter) await Activate(); }
-
 	private void Say(string text, Brush color = null)
 	{
 		_note.Text = text;

@@ -141,25 +141,25 @@ namespace Vigil.Core
             var offsets = new List<long>();
             using (var f = File.Create(file))
             {
-                void s(string str) { var b = Encoding.Latin1.GetBytes(str); f.Write(b, 0, b.Length); }
-                long obj(string body) { offsets.Add(f.Position); s($"{offsets.Count} 0 obj\n{body}\nendobj\n"); return offsets.Count; }
-                s("%PDF-1.4\n%âãÏÓ\n");
+                void Write(string str) { var b = Encoding.Latin1.GetBytes(str); f.Write(b, 0, b.Length); }
+                long AddObject(string body) { offsets.Add(f.Position); Write($"{offsets.Count} 0 obj\n{body}\nendobj\n"); return offsets.Count; }
+                Write("%PDF-1.4\n%âãÏÓ\n");
                 int first = 6;
                 string kids = string.Join(" ", Enumerable.Range(0, _pages.Count).Select(q => $"{first + q * 2} 0 R"));
-                obj("<< /Type /Catalog /Pages 2 0 R >>");
-                obj($"<< /Type /Pages /Kids [{kids}] /Count {_pages.Count} >>");
-                foreach (var name in new[] { "Helvetica", "Helvetica-Bold", "Courier" }) obj($"<< /Type /Font /Subtype /Type1 /BaseFont /{name} /Encoding /WinAnsiEncoding >>");
+                AddObject("<< /Type /Catalog /Pages 2 0 R >>");
+                AddObject($"<< /Type /Pages /Kids [{kids}] /Count {_pages.Count} >>");
+                foreach (var name in new[] { "Helvetica", "Helvetica-Bold", "Courier" }) AddObject($"<< /Type /Font /Subtype /Type1 /BaseFont /{name} /Encoding /WinAnsiEncoding >>");
                 foreach (var pg in _pages)
                 {
                     int pageObj = offsets.Count + 1;
-                    obj($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {N(W)} {N(H)}] /Resources << /Font << /F1 3 0 R /F2 4 0 R /F3 5 0 R >> >> /Contents {pageObj + 1} 0 R >>");
+                    AddObject($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {N(W)} {N(H)}] /Resources << /Font << /F1 3 0 R /F2 4 0 R /F3 5 0 R >> >> /Contents {pageObj + 1} 0 R >>");
                     string content = pg.ToString();
-                    obj($"<< /Length {Encoding.Latin1.GetByteCount(content)} >>\nstream\n{content}endstream");
+                    AddObject($"<< /Length {Encoding.Latin1.GetByteCount(content)} >>\nstream\n{content}endstream");
                 }
                 long xref = f.Position;
-                s($"xref\n0 {offsets.Count + 1}\n0000000000 65535 f \n");
-                foreach (long o in offsets) s($"{o:0000000000} 00000 n \n");
-                s($"trailer\n<< /Size {offsets.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+                Write($"xref\n0 {offsets.Count + 1}\n0000000000 65535 f \n");
+                foreach (long o in offsets) Write($"{o:0000000000} 00000 n \n");
+                Write($"trailer\n<< /Size {offsets.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
             }
         }
 

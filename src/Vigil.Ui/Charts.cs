@@ -2,7 +2,6 @@ namespace Vigil.Ui;
 
 using System.Globalization;
 using System.Windows;
-using System.Windows.Input;
 using System.Windows.Media;
 
 using Core;
@@ -46,17 +45,6 @@ public abstract class Chart : FrameworkElement
 		dc.DrawRoundedRectangle(Kit.Panel2, new Pen(Kit.Line, 1), new Rect(x, y, width, height), 6, 6);
 		var at = y + 6;
 		foreach (var t in texts) { dc.DrawText(t, new Point(x + 10, at)); at += t.Height + 3; }
-	}
-
-	private void OnMove(object sender, MouseEventArgs e)
-	{
-		Hover = e.GetPosition(this);
-		InvalidateVisual();
-	}
-	private void OnLeave(object sender, MouseEventArgs e)
-	{
-		Hover = null;
-		InvalidateVisual();
 	}
 }
 

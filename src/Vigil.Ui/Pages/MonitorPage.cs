@@ -53,8 +53,8 @@ public sealed class MonitorPage : PageBase
 
         var periods = Kit.Pills(new[] { ("24 hours", 1), ("7 days", 7), ("30 days", 30) }, 1, v => { _period = v; Reload(); });
         var filter = Kit.Pills(new[] { ("Every check", 0), ("Problems only", 1) }, 0, v => { _problems = v == 1; _page = 0; Reload(); });
-        var more = Kit.Link("‹ Newer", () => { if (_page > 0) { _page--; Reload(); } }, 12.5);
-        var less = Kit.Link("Older ›", () => { _page++; Reload(); }, 12.5);
+        var newer = Kit.Link("‹ Newer", () => { if (_page > 0) { _page--; Reload(); } }, 12.5);
+        var older = Kit.Link("Older ›", () => { _page++; Reload(); }, 12.5);
         var csv = Kit.Btn("Save as CSV", () => Kit.Save(_note, "vigil-checks-" + Safe(_m?.Name), "csv", "CSV file",
             f => $"Saved {Export.ChecksCsv(App.Data, _id, f):N0} checks."));
         _phaseCard = Kit.Titled("Where the time goes (average of the last 24 hours)", _phases);
@@ -65,7 +65,7 @@ public sealed class MonitorPage : PageBase
             Kit.Titled(_chartCaption, Kit.Stack(12, periods, _chart)),
             _phaseCard,
             Kit.Titled("Uptime by day, last 90 days", _days),
-            Kit.Titled("Checks in the last 24 hours", Kit.Stack(12, Kit.Bar(filter, _pager, more, less, csv), _checks)),
+            Kit.Titled("Checks in the last 24 hours", Kit.Stack(12, Kit.Bar(filter, _pager, newer, older, csv), _checks)),
             Kit.Titled("Incidents", _incidents));
     }
 

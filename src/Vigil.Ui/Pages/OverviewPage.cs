@@ -38,7 +38,7 @@ public sealed class OverviewPage : PageBase
                 Margin = new Thickness(16, 0, 16, 6)
             };
         Columns(head);
-        Hk("Monitor", 1); Hk("Status", 2); Hk("Response", 3, true); Hk("24 hours", 4, true); Hk("7 days", 5, true); Hk("30 days", 6, true); Hk("Last 90 days, a bar a day", 7);
+        Heading("Monitor", 1); Heading("Status", 2); Heading("Response", 3, true); Heading("24 hours", 4, true); Heading("7 days", 5, true); Heading("30 days", 6, true); Heading("Last 90 days, a bar a day", 7);
         _head = head;
         Content = Kit.Stack(14,
                             Kit.Tiles(_up, _down, _slow, _open), Kit.Bar(_watch, _note, add),
@@ -51,7 +51,7 @@ public sealed class OverviewPage : PageBase
                             head, _groups);
         _groups.Margin = new Thickness(0);
 
-        void Hk(string text, int col, bool right = false)
+        void Heading(string text, int col, bool right = false)
         {
             var t = Kit.T(text, 11.5, Kit.Dim, true);
             t.HorizontalAlignment = right ? HorizontalAlignment.Right : HorizontalAlignment.Left;
@@ -118,7 +118,7 @@ public sealed class OverviewPage : PageBase
         var sorted = d.Monitors
                       .GroupBy(m => m.Group, StringComparer.CurrentCultureIgnoreCase)
                       .Select(g => (g.Key,
-                                    (List<Mon>)g.OrderBy(m => Rank(m, d.States.GetValueOrDefault(m.Id))).ThenBy(m => m.Name, StringComparer.CurrentCultureIgnoreCase).ToList()))
+                                    g.OrderBy(m => Rank(m, d.States.GetValueOrDefault(m.Id))).ThenBy(m => m.Name, StringComparer.CurrentCultureIgnoreCase).ToList()))
                       .OrderBy(g => g.Item2.Any(m => Rank(m, d.States.GetValueOrDefault(m.Id)) == 0) ? 0 : 1)
                       .ThenBy(g => g.Key == "" ? 1 : 0)
                       .ThenBy(g => g.Key, StringComparer.CurrentCultureIgnoreCase)
@@ -176,11 +176,10 @@ public sealed class OverviewPage : PageBase
                         Cursor = System.Windows.Input.Cursors.Hand
                     };
                 head.Children.Add(chev); head.Children.Add(title); head.Children.Add(count);
-                string key = name;
                 head.MouseLeftButtonUp += (_, _) =>
                                           {
-                                              if (!_collapsed.Remove(key))
-                                                  _collapsed.Add(key);
+                                              if (!_collapsed.Remove(name))
+                                                  _collapsed.Add(name);
                                               if (_last != null)
                                                   Update(_last);
                                           };
@@ -244,17 +243,17 @@ internal sealed class MonitorRow : Grid
         MouseLeave += (_, _) => hit.Background = Brushes.Transparent;
         MouseLeftButtonUp += (_, _) => Kit.OpenMonitor?.Invoke(id);
         _dot.HorizontalAlignment = HorizontalAlignment.Left; Children.Add(_dot);
-        P(Two(_name, _target), 1);
-        P(Two(_status, _since), 2);
+        Place(Two(_name, _target), 1);
+        Place(Two(_status, _since), 2);
         foreach (var p in new[] { (_ms, 3), (_u24, 4), (_u7, 5), (_u30, 6) })
         {
             p.Item1.HorizontalAlignment = HorizontalAlignment.Right; p.Item1.VerticalAlignment = VerticalAlignment.Center;
-            P(p.Item1, p.Item2);
+            Place(p.Item1, p.Item2);
         }
 
         _strip.Margin = new(20, 0, 0, 0);                                                  // a gap between "30 days" and the bars, same as the header
         _strip.VerticalAlignment = VerticalAlignment.Center;
-        P(_strip, 7);
+        Place(_strip, 7);
     }
 
     private static StackPanel Two(TextBlock a, TextBlock b)
@@ -264,7 +263,7 @@ internal sealed class MonitorRow : Grid
         return s;
     }
 
-    private void P(UIElement e, int col)
+    private void Place(UIElement e, int col)
     {
         Grid.SetColumn(e, col);
         Children.Add(e);
@@ -280,14 +279,14 @@ internal sealed class MonitorRow : Grid
         _since.Text = !live ? "" : s!.Status == MState.Down ? $"for {Fmt.Span(d.Now - s.Since)}: {s.Reason}" : $"for {Fmt.Span(d.Now - s.Since)}";
         _ms.Text = live && s!.Status != MState.Down ? Fmt.Ms(s.LastMs) : "–";
         _ms.Foreground = live && s!.Status == MState.Unhealthy ? Kit.Watch : Kit.Fg;
-        hl(_u24, stats?.Up24 ?? double.NaN); hl(_u7, stats?.Up7 ?? double.NaN); hl(_u30, stats?.Up30 ?? double.NaN);
+        ShowUptime(_u24, stats?.Up24 ?? double.NaN); ShowUptime(_u7, stats?.Up7 ?? double.NaN); ShowUptime(_u30, stats?.Up30 ?? double.NaN);
         if (stats != null && stats.At != _stripFor)
         {
             _stripFor = stats.At; _strip.Set(stats.Days);
         }
     }
 
-    internal static void hl(TextBlock t, double v)
+    internal static void ShowUptime(TextBlock t, double v)
     {
         t.Text = Fmt.Pct(v);
         t.Foreground = double.IsNaN(v)
