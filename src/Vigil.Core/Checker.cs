@@ -15,7 +15,7 @@ public static class Checker
     // Sent with every web request so site owners can tell where the traffic comes from.
     public static readonly string UserAgent = "Vigil/" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) + " (uptime monitor; +https://uptime-apps.example/p/vigil)";
 
-    // TCP handshakes taken per ping. One can be lost in transit for no lasting reason on a perfectly healthy link, so a single probe isn't a truthful verdict on its own.
+    // Echo requests sent per ping check. One can be lost in transit for no lasting reason on a perfectly healthy link, so a single probe isn't a truthful verdict on its own.
     const int Echoes = 3;
 
     public static readonly string[] RecordTypes = ["A", "AAAA", "CNAME", "MX", "TXT", "NS"];

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Vigil.Tests;
 
-/// J1, J6 to J10: the engine, the alerts and the history as the service joins them.
+/// The engine, the alerts and the history as the service joins them.
 public class EngineTests
 {
     [Fact]
