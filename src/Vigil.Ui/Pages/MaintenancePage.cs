@@ -38,8 +38,8 @@ public sealed class MaintenancePage : PageBase
         _note.Text = "";
 
         // Start it now, rounded down to a five-minute mark, so there is something to change.
-        var on = DateTime.Now;
-        var start = new DateTime(on.Year, on.Month, on.Day, on.Hour, on.Minute / 5 * 5, 0);
+        var now = DateTime.Now;
+        var start = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute / 5 * 5, 0);
 
         _start.Text = start.ToString(Format);
         _end.Text   = start.AddHours(1).ToString(Format);

@@ -23,7 +23,7 @@ public sealed class MonitorPage : PageBase
     private readonly Button _pause, _check;
     private readonly TextBlock _note = Kit.T("", 12.5, Kit.Good, false, false);
 
-    private readonly Stat _ms = new("Response"), _u24 = new("Uptime, 24 hours"), _u7 = new("Uptime, 7 days"), _u30 = new("Uptime, 30 days"), _extra = new("Certificate");
+    private readonly Stat _ms = new("Response"), _u24 = new("Uptime, 24 hours"), _u7 = new("Uptime, 7 days"), _u30 = new("Uptime, 30 days"), _cert = new("Certificate");
     private readonly ResponseChart _chart = new();
     private readonly Border _phaseCard;
     private readonly PhaseBar _phases = new();
@@ -61,7 +61,7 @@ public sealed class MonitorPage : PageBase
 
         Content = Kit.Stack(14,
             top,
-            Kit.Tiles(_ms, _u24, _u7, _u30, _extra),
+            Kit.Tiles(_ms, _u24, _u7, _u30, _cert),
             Kit.Titled(_chartCaption, Kit.Stack(12, periods, _chart)),
             _phaseCard,
             Kit.Titled("Uptime by day, last 90 days", _days),
@@ -139,9 +139,9 @@ public sealed class MonitorPage : PageBase
         _u24.Set(Fmt.Pct(s?.Up24), null, s is null || Kit.UptimeColor(s.Up24) == Kit.Good ? null : Kit.UptimeColor(s.Up24));
         _u7.Set(Fmt.Pct(s?.Up7), null, s is null || Kit.UptimeColor(s.Up7) == Kit.Good ? null : Kit.UptimeColor(s.Up7));
         _u30.Set(Fmt.Pct(s?.Up30), null, s is null || Kit.UptimeColor(s.Up30) == Kit.Good ? null : Kit.UptimeColor(s.Up30));
-        _extra.Parent!.SetHidden(m.Kind != "http" || !Net.Url(m.Target).StartsWith("https", StringComparison.OrdinalIgnoreCase));
+        _cert.Parent!.SetHidden(m.Kind != "http" || !Net.Url(m.Target).StartsWith("https", StringComparison.OrdinalIgnoreCase));
         var days = state?.CertDays ?? -1;
-        _extra.Set(days == -1 ? "–" : days < 0 ? "Expired" : days == 1 ? "1 day left" : $"{days} days left",
+        _cert.Set(days == -1 ? "–" : days < 0 ? "Expired" : days == 1 ? "1 day left" : $"{days} days left",
             days < 0 ? null : "until it expires", days < -1 ? Kit.Bad : days is >= 0 and < 14 ? Kit.Watch : null);
 
         _phaseCard.SetHidden(m.Kind != "http");
